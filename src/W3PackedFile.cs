@@ -212,9 +212,9 @@ namespace W3Unpacker
                     //Step one: create the Deflate Stream binded to the MemoryStream
                     DeflateStream strmInflated = new DeflateStream(msInput, CompressionMode.Decompress, true);
 
-                    // A single Read call may return fewer bytes than outSize, and only what it
-                    // returned is written and counted.
-                    outSizeI = strmInflated.Read(outData, 0, outData.Length);  
+                    // Reads until the block's outSize bytes or its end, since a single Read call
+                    // may return fewer bytes, e.g. for a block that zlib stored uncompressed.
+                    outSizeI = strmInflated.ReadAtLeast(outData, outData.Length, false);  
 
                     if(i != m_BlocksCount)  
                         totalBytes += outSizeI;  
