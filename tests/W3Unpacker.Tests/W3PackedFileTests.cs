@@ -26,10 +26,11 @@ namespace W3Unpacker.Tests
                 MemoryStream zlib = new MemoryStream();
                 using (ZLibStream compressor = new ZLibStream(zlib, level))
                     compressor.Write(block, 0, block.Length);
-                blockWriter.Write((ushort)zlib.ToArray().Length);
+                byte[] packed = zlib.ToArray();
+                blockWriter.Write((ushort)packed.Length);
                 blockWriter.Write((ushort)8192);
                 blockWriter.Write(0u);
-                blockWriter.Write(zlib.ToArray());
+                blockWriter.Write(packed);
                 blocksCount++;
             }
 
