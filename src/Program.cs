@@ -18,7 +18,7 @@ namespace W3Unpacker
 
             try
             {
-                W3PackedFile replay = new W3PackedFile(args[0]);
+                using W3PackedFile replay = new W3PackedFile(args[0]);
 
                 Console.WriteLine("Product: " + replay.ProductCode);
                 Console.WriteLine("Version: " + replay.GameVersion);

@@ -4,7 +4,7 @@ using System.IO.Compression;
 
 namespace W3Unpacker
 {
-    internal class W3PackedFile 
+    internal class W3PackedFile : IDisposable
     {
         //the File Id for .w3X files
         private const uint ID_WAR3 = 0x57415233;
@@ -37,8 +37,7 @@ namespace W3Unpacker
         #region Creation
         public W3PackedFile(string FileName)
         {
-            // The stream stays open for the object's lifetime because Unpack reads the blocks from
-            // it later.
+            // The stream stays open until Dispose because Unpack reads the blocks from it later.
             FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096);
             binReader = new BinaryReader(fs);
 
@@ -51,7 +50,10 @@ namespace W3Unpacker
             // The 28 chars end in 0x1A and a zero char; any other text means the file is rejected
             // before the header is read.
             if (signatureText != "Warcraft III recorded game\x1A\0")
+            {
+                binReader.Close();
                 throw new Exception("Not a valid War3 packed file");
+            }
 
 
             m_HeaderSize = binReader.ReadUInt32();
@@ -203,14 +205,14 @@ namespace W3Unpacker
                     // value.
                     inSize -= 2;
                     inData = new byte[inSize];
-                    binReader.Read(inData, 0, inData.Length);
+                    binReader.BaseStream.ReadAtLeast(inData, inData.Length, false);
 
                     outData = new byte[outSize];
 
                     msInput = new MemoryStream(inData);
 
                     //Step one: create the Deflate Stream binded to the MemoryStream
-                    DeflateStream strmInflated = new DeflateStream(msInput, CompressionMode.Decompress, true);
+                    using DeflateStream strmInflated = new DeflateStream(msInput, CompressionMode.Decompress, true);
 
                     // Reads until the block's outSize bytes or its end, since a single Read call
                     // may return fewer bytes, e.g. for a block that zlib stored uncompressed.
@@ -234,6 +236,11 @@ namespace W3Unpacker
                 // the cause kept as the inner exception.
                 throw new ArgumentException("Error while unpacking file", ex);
             }
+        }
+
+        public void Dispose()
+        {
+            binReader.Close();
         }
         #endregion
     }
