@@ -211,7 +211,7 @@ namespace W3Unpacker
 
                     msInput = new MemoryStream(inData);
 
-                    //Step one: create the Deflate Stream binded to the MemoryStream
+                    //Create the Deflate Stream binded to the MemoryStream
                     using DeflateStream strmInflated = new DeflateStream(msInput, CompressionMode.Decompress, true);
 
                     // Reads until the block's outSize bytes or its end, since a single Read call
