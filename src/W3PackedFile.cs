@@ -73,8 +73,7 @@ namespace W3Unpacker
                 m_Product = ID_WAR3;
                 // Folds the two parts into one number, e.g. 1 and 3 give 13, which GameVersion
                 // shows as "1.13".
-                m_Version = h * 10;
-                m_Version = m_Version + l;
+                m_Version = h * 10 + l;
             }
             else
             {
